@@ -694,9 +694,9 @@ namespace BranoNia {
                     File.Delete(saveFileDlg.FileName);
                 }
                 File.Copy(SystemCfg.ProjectCfgFile, saveFileDlg.FileName);
+                MessageBox.Show("已将当前配置文件, " + SystemCfg.ProjectCfgFile + ",\n复制到\n" + saveFileDlg.FileName);
                 // The copy becomes the active configuration file.
                 SystemCfg.ProjectCfgFile = saveFileDlg.FileName;
-                MessageBox.Show("已将当前配置文件, " + SystemCfg.ProjectCfgFile + ",\n复制到\n" + saveFileDlg.FileName);
             }
         }
 

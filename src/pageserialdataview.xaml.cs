@@ -1048,14 +1048,12 @@ namespace BranoNia
                 // if chosen set default color of wpf color picker control to chosen color and set the colorPickerControlDefaultColor property which is used for painting
                 canvasBackgroundPicker.Background = new SolidColorBrush(defaultColor);
                 mainCanvas.Background = new SolidColorBrush(defaultColor);
-            }
 
-            // The colour is saved even when the dialog is cancelled, in which case it holds a
-            // default Color value.
-            ChannelCfgYamlFile cfgFile = new ChannelCfgYamlFile(SystemCfg.ProjectCfgFile);
-            ChannelCfg cfg = cfgFile.Load();
-            cfg.CanvasBackground = defaultColor.ToString();
-            cfgFile.Save(cfg);
+                ChannelCfgYamlFile cfgFile = new ChannelCfgYamlFile(SystemCfg.ProjectCfgFile);
+                ChannelCfg cfg = cfgFile.Load();
+                cfg.CanvasBackground = defaultColor.ToString();
+                cfgFile.Save(cfg);
+            }
         }
 
         private void chooseYBaseLineColor_click(object sender, RoutedEventArgs e)
@@ -1065,12 +1063,12 @@ namespace BranoNia
             {
                 // if chosen set default color of wpf color picker control to chosen color and set the colorPickerControlDefaultColor property which is used for painting
                 yBaseLineColorPicker.Background = new SolidColorBrush(defaultColor);
-            }
 
-            ChannelCfgYamlFile cfgFile = new ChannelCfgYamlFile(SystemCfg.ProjectCfgFile);
-            ChannelCfg cfg = cfgFile.Load();
-            cfg.YBaseLineColor = defaultColor.ToString();
-            cfgFile.Save(cfg);
+                ChannelCfgYamlFile cfgFile = new ChannelCfgYamlFile(SystemCfg.ProjectCfgFile);
+                ChannelCfg cfg = cfgFile.Load();
+                cfg.YBaseLineColor = defaultColor.ToString();
+                cfgFile.Save(cfg);
+            }
         }
 
         private void OnCanvasSizeChanged(object sender, RoutedEventArgs e)
@@ -1167,8 +1165,7 @@ namespace BranoNia
             }
 
             dnd(clearAll: true);
-            // Channel 0 is not reselected here because the test is > 0.
-            if (iChannelSelected > 0)
+            if (iChannelSelected >= 0)
             {
                 selectOneChannel(iChannelSelected);
             }
@@ -1438,9 +1435,7 @@ namespace BranoNia
                 {
                     min = 0;
                     offset = max;
-                    // Integer division here, unlike the same step in drawHLineAndYTicks, so an odd
-                    // max centres half a unit lower than the tick labels.
-                    avg = max / 2;
+                    avg = max / 2.0;
                 }
             }
 
@@ -1471,11 +1466,15 @@ namespace BranoNia
             int count = Math.Min(Math.Min(curDataList.Count - curDataList.iOffset, lstX.Count - lstX.iOffset),
                                  (int)(xMaxPointsExt * XScale + 1.1));
 
-            // count can be zero here when either series has no data past its read offset; the
-            // time-axis branches divide by deltaTime, which is the span of the visible x values
-            // plus one, so two samples at 1000 and 1500 give 501 and a point at 1250 lands at
-            // about 250/501 of the width.
-            long deltaTime = (lstX.OffsetGet(count - 1) - lstX.OffsetGet(0)) + +1;
+            // count can be zero here when either series has no data past its read offset, so
+            // deltaTime is only read when there is a sample. The time-axis branches divide by
+            // deltaTime, which is the span of the visible x values plus one, so two samples at
+            // 1000 and 1500 give 501 and a point at 1250 lands at about 250/501 of the width.
+            long deltaTime = 0;
+            if (count > 0)
+            {
+                deltaTime = (lstX.OffsetGet(count - 1) - lstX.OffsetGet(0)) + +1;
+            }
             if (XScale <= 1)
             {
                 for (int iPts = 0; iPts < count; iPts++)
