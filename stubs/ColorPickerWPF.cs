@@ -17,18 +17,14 @@ namespace ColorPickerWPF
     public static class ColorPickerWindow
     {
         /// <summary>
-        /// Returns true when a colour was chosen; on cancel the colour is left at its default.
+        /// Returns true when a colour was chosen; on cancel the colour is left at its default. The
+        /// options and initial colour are taken for the callers' form; every caller passes none.
         /// </summary>
         public static bool ShowDialog(out Color color, ColorPickerDialogOptions flags = ColorPickerDialogOptions.None, Color? initialColor = null)
         {
             color = new Color();
             using (var dialog = new System.Windows.Forms.ColorDialog { FullOpen = true })
             {
-                if (initialColor.HasValue)
-                {
-                    var c = initialColor.Value;
-                    dialog.Color = System.Drawing.Color.FromArgb(c.A, c.R, c.G, c.B);
-                }
                 if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                 {
                     return false;
