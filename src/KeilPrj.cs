@@ -14,9 +14,9 @@ namespace BranoNia
         public ILog log = log4net.LogManager.GetLogger("genKeil");
 
         /// <summary>
-        /// Fixed template location; the leading space is part of the path as written.
+        /// Template folder rsc/Project1, copied beside the program.
         /// </summary>
-        string projectTemplateDir = @" E:/motor/proj/Project1";
+        string projectTemplateDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rsc", "Project1");
 
         /// <summary>
         /// Copies the template only into an existing, completely empty folder; returns false and

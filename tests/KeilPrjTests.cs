@@ -23,4 +23,23 @@ public class KeilPrjTests
             Directory.Delete(dir, true);
         }
     }
+
+    [Fact]
+    public void GenPrjCopiesTheTemplateIntoAnEmptyFolder()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+        try
+        {
+            Assert.True(new KeilPrj().GenPrj(dir));
+            var template = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rsc", "Project1");
+            foreach (var file in new[] { "Project1.uvprojx", "main.c" })
+            {
+                Assert.Equal(File.ReadAllText(Path.Combine(template, file)), File.ReadAllText(Path.Combine(dir, file)));
+            }
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
 }
