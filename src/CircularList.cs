@@ -65,7 +65,7 @@ namespace BranoNia
         public T Get(int idx)
         {
             if (idx < 0)
-                idx = BufferedPoints + (idx % BufferedPoints);
+                idx = Count + (idx % BufferedPoints);
             if (idx >= Count)
             {
                 MessageBox.Show($"取第({idx})个数据，但总共只有{Count}个. 越界了.");
@@ -103,7 +103,7 @@ namespace BranoNia
         public T OffsetGet(int idx)
         {
             if (idx < 0)
-                idx = BufferedPoints + (idx % BufferedPoints);
+                idx = Count + (idx % BufferedPoints);
             // The display offset is added after negative wrapping, so the bound check applies to
             // the shifted index.
             idx += iOffset;

@@ -36,6 +36,7 @@ public class CircularListTests
 
         Assert.Equal(3, list.Count);
         Assert.Equal(new long[] { 0, 1, 2 }, list.GetList());
+        Assert.Equal(2, list.OffsetGet(-1));
         Assert.Empty(new CircularList<long>(5).GetList());
     }
 
