@@ -34,8 +34,8 @@ namespace BranoNia {
         public MainWindow() {
             InitializeComponent();
             this.DataContext = this;
-            checkCmdLineArgs();
             defaultCfgFile = SystemCfg.ProjectCfgFile;
+            checkCmdLineArgs();
         }
 
         // 根据命令行参数，决定初始页面显示哪个页面。
