@@ -652,7 +652,7 @@ namespace BranoNia {
 
         private void newProjectCfg_click(object sender, RoutedEventArgs e) {
             if (File.Exists(SystemCfg.ProjectCfgFile)) {
-                if (MessageBox.Show("当前配置文件 " + SystemCfg.ProjectCfgFile + " 已存在，你确定要清空, 重新生成吗？") != MessageBoxResult.OK) {
+                if (MessageBox.Show("当前配置文件 " + SystemCfg.ProjectCfgFile + " 已存在，你确定要清空, 重新生成吗？", "请确认", MessageBoxButton.OKCancel) != MessageBoxResult.OK) {
                     return;
                 }
                 File.Delete(SystemCfg.ProjectCfgFile);
@@ -688,7 +688,7 @@ namespace BranoNia {
                         MessageBox.Show(SystemCfg.ProjectCfgFile + ", 就是当前正在使用的配置文件，请返回另选.");
                         return;
                     }
-                    if (MessageBox.Show(saveFileDlg.FileName + " 已存在，你确定要覆盖它吗？") != MessageBoxResult.OK) {
+                    if (MessageBox.Show(saveFileDlg.FileName + " 已存在，你确定要覆盖它吗？", "请确认", MessageBoxButton.OKCancel) != MessageBoxResult.OK) {
                         return;
                     }
                     File.Delete(saveFileDlg.FileName);
