@@ -669,8 +669,8 @@ namespace BranoNia {
             };
             if (true == openFileDlg.ShowDialog()) {
                 SystemCfg.ProjectCfgFile = openFileDlg.FileName;
+                showDataViewPage();
             }
-            showDataViewPage();
         }
 
         private void saveProjectCfgAs_click(object sender, RoutedEventArgs e) {
