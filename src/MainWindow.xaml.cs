@@ -404,7 +404,7 @@ namespace BranoNia {
             using (var reader = File.OpenText(csvFileName)) {
                 // The header is read as an ordinary record. The loop takes fields until
                 // TryGetField fails past the last column.
-                using (var csv = new CsvReader(reader, CultureInfo.CurrentCulture, false)) {
+                using (var csv = new CsvReader(reader, CultureInfo.InvariantCulture, false)) {
                     csv.Read();
                     for (int col = 0; csv.TryGetField<string>(col, out string col0); col++) {
                         columns.Add(col0);

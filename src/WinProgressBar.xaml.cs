@@ -44,7 +44,7 @@ namespace BranoNia {
 				millStep = 1;
 			}
 			using (StreamReader reader = File.OpenText(csvFileName)) {
-				using (var csv = new CsvHelper.CsvReader(reader, CultureInfo.CurrentCulture, false)) {
+				using (var csv = new CsvHelper.CsvReader(reader, CultureInfo.InvariantCulture, false)) {
 					csv.Read();
 					int numChannel = 0;
 					for (int i = 0; csv.TryGetField<string>(i, out string value); i += 1) {
