@@ -26,6 +26,7 @@ namespace BranoNia {
 			BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true };
 			worker.DoWork += worker_DoWork;
 			worker.ProgressChanged += worker_ProgressChanged;
+			worker.RunWorkerCompleted += worker_RunWorkerCompleted;
 			worker.RunWorkerAsync();
 		}
 
@@ -109,6 +110,14 @@ namespace BranoNia {
 
 		private void worker_ProgressChanged(object sender, ProgressChangedEventArgs e) {
 			progBar.Value = e.ProgressPercentage;
+		}
+
+		// An exception in worker_DoWork stops the import; the window is closed and the error shown.
+		private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+			if (e.Error != null) {
+				Close();
+				MessageBox.Show("导入数据出错: " + e.Error.Message);
+			}
 		}
 
 	}
