@@ -70,7 +70,7 @@ namespace BranoNia {
 
 						lineNumber += 1;
 						if (lineNumber % millStep == 0 && lineNumber != 0) {
-							(sender as BackgroundWorker).ReportProgress(lineNumber / millStep);
+							(sender as BackgroundWorker).ReportProgress((int)(lineNumber * 100L / (lineCount - 1)));
 						}
 					}
 				}
