@@ -314,6 +314,10 @@ namespace BranoNia {
 					}
 				}
 
+				// Junk before the header can leave the rest of this frame still to come; wait for it.
+				if (iFrameHead + this.payloadTotalBytes > InBytes.Count) {
+					break;
+				}
 				if (ymlCfg.FrameTail == 1) {
 					if (!checkXorFrameTail(iFrameHead)) {
 						Pause();
