@@ -71,9 +71,8 @@ namespace BranoNia {
 				return true;
 			} else {
 				this.PleasePause = false;
-				// PortName must be at least three characters long or Substring throws; a name that
-				// does not start with "COM" counts as unset.
-				if (ymlCfg.SerialCfg.PortName.Substring(0, 3) != "COM") {
+				// A name that is missing or does not start with "COM" counts as unset.
+				if (!(ymlCfg.SerialCfg.PortName ?? "").StartsWith("COM")) {
 					System.Windows.MessageBox.Show("好象串口端口没有配置。");
 					return false;
 				}
