@@ -37,9 +37,9 @@ namespace BranoNia
         {
             InitializeComponent();
             this.DataContext = this;
-            // GetChannelData reads the config file on its own. The cfg loaded below is kept as the
-            // baseline that checkNeedClearBuffer compares against, and it is the object saveCfg
-            // writes back.
+            // GetChannelData reads the config file on its own. The cfg loaded below fills the form;
+            // saveCfg loads it again as the baseline that checkNeedClearBuffer compares against,
+            // and writes that object back.
             GetChannelData();
 
             cfgYamlFile = new ChannelCfgYamlFile(SystemCfg.ProjectCfgFile);
@@ -265,6 +265,9 @@ namespace BranoNia
             }
             MainWindow win = (MainWindow)System.Windows.Application.Current.MainWindow;
 
+            // A save that failed its checks below may already have changed cfg, so the baseline
+            // is read again from the file before comparing.
+            cfg = cfgYamlFile.Load();
             // 通道的配置有更改│删除所有缓存
             bool needClearBuffer = checkNeedClearBuffer();
             // The confirmation is asked only when a data view exists, since otherwise there is no
