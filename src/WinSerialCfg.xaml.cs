@@ -344,8 +344,12 @@ namespace BranoNia
             cfg.SerialCfg.StopBits = Convert.ToInt32(serialStopBits.SelectedIndex);
             cfg.SerialCfg.Parity = Convert.ToInt32(serialParity.SelectedIndex);
             cfg.SerialCfg.Handshake = Convert.ToInt32(serialHandshake.SelectedIndex);
-            // A non-numeric data bits entry makes Convert.ToInt32 throw FormatException.
-            cfg.SerialCfg.DataBits = Convert.ToInt32(serialDataBits.Text);
+            if (!int.TryParse(serialDataBits.Text, out int dataBits))
+            {
+                MessageBox.Show(String.Format("数据位: {0}, 不是整数. 请返回重试。", serialDataBits.Text));
+                return false;
+            }
+            cfg.SerialCfg.DataBits = dataBits;
 
             cfg.FrameHead = FrameHead;
             cfg.FrameTail = FrameTail;
