@@ -365,7 +365,12 @@ namespace BranoNia
                 cfg.XAsChannel = -1;
             } else
             {
-                cfg.XAsChannel = Convert.ToInt32(this.XAsChannelStr);
+                if (!int.TryParse(this.XAsChannelStr, out int xAsChannel))
+                {
+                    MessageBox.Show(String.Format("指定为X轴的通道号: {0}, 不是整数. 请返回重试。", this.XAsChannelStr));
+                    return false;
+                }
+                cfg.XAsChannel = xAsChannel;
                 if (cfg.XAsChannel < 0)
                 {
                     MessageBox.Show(String.Format("指定为X轴的通道号: {0}, 不可为负数。. 请返回重试。", cfg.XAsChannel));
