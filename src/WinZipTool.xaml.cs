@@ -57,7 +57,15 @@ namespace BranoNia
 
         private void btnGenZipFile_click(object sender, RoutedEventArgs e)
         {
-            zipFolderToFile(zipFile, toZipDir);
+            try
+            {
+                zipFolderToFile(zipFile, toZipDir);
+            }
+            catch (System.Exception ee)
+            {
+                MessageBox.Show("Zip生成失败, 请先选好目录与Zip文件. 详细错误: " + ee.Message);
+                return;
+            }
             Close();
             MessageBox.Show("已Zip生成:\n" + zipFile);
         }
