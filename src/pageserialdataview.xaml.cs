@@ -1869,7 +1869,7 @@ namespace BranoNia
                 if (this.XScale < 1)
                 {
                     int tmpT = spChat.DataSeriesList[0].Count - XMaxPoints * (int)this.slider_xpage.Value;
-                    this.slider_xbegin.Value = tmpT - tmpT % (int)(XMaxPoints * this.XScale);
+                    this.slider_xbegin.Value = tmpT - tmpT % Math.Max(1, (int)(XMaxPoints * this.XScale));
                 }
             }
             else
