@@ -122,7 +122,7 @@ namespace BranoNia
                 }
                 catch(Exception ex)
                 {
-                    Console.WriteLine(ex.Message);
+                    MessageBox.Show(ex.Message);
                 }
             }
 
