@@ -139,11 +139,19 @@ namespace BranoNia
         public static long GetSystemMemory()
         {
             double installedMemory = 0;
-            ManagementObjectSearcher mo = new ManagementObjectSearcher();
-            mo.Query = new ObjectQuery("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem");
-            foreach (ManagementObject mob in mo.Get())
+            using (ManagementObjectSearcher mo = new ManagementObjectSearcher())
             {
-                installedMemory += SafeToDouble(mob["TotalPhysicalMemory"].ToString(), 6);
+                mo.Query = new ObjectQuery("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem");
+                using (ManagementObjectCollection results = mo.Get())
+                {
+                    foreach (ManagementObject mob in results)
+                    {
+                        using (mob)
+                        {
+                            installedMemory += SafeToDouble(mob["TotalPhysicalMemory"].ToString(), 6);
+                        }
+                    }
+                }
             }
             return (long)installedMemory;
 
