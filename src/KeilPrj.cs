@@ -105,7 +105,7 @@ namespace BranoNia
         private void CopyTemplatesInDirInfo(DirectoryInfo source, DirectoryInfo target)
         {
             Directory.CreateDirectory(target.FullName);
-            d<string> dict = new d<string>("aa");
+            var dict = new { ProjectName = "aa" };
 
             // Copy each file into the new directory.
             foreach (FileInfo fi in source.GetFiles())
