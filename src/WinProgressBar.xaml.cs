@@ -84,7 +84,7 @@ namespace BranoNia {
 				var winMain = (MainWindow)Application.Current.MainWindow;
 				winMain.winProgBar.Close();
 				winMain.dataViewPage.DataWasImported = true;
-				winMain.dataViewPage.dnd(true);
+				winMain.dataViewPage.redraw(true);
 				winMain.Focus();
 			}));
 		}

@@ -406,7 +406,7 @@ namespace BranoNia
                     win.dataViewPage.spChat.ymlCfg = this.cfg;
                     win.dataViewPage.spChat.si = this.cfg.SerialCfg;
                     
-                    win.dataViewPage.dnd(true);
+                    win.dataViewPage.redraw(true);
                 }
                 // Reading is allowed only with a port named and a non-zero baud rate.
                 if(String.IsNullOrEmpty(cfg.SerialCfg.PortName) || cfg.SerialCfg.BaudRate == 0)

@@ -141,7 +141,7 @@ namespace BranoNia
 
             spChat = new SerialPortChat(BufferedPoints);
 
-            dnd(clearAll: true);
+            redraw(clearAll: true);
 
             ((MainWindow)Application.Current.MainWindow).executeCmdLineArgs();
         }
@@ -470,7 +470,7 @@ namespace BranoNia
                 btnXSwitchPointsOrTime.Content = "X轴: 数据个数";
             }
 
-            dnd(clearAll: true);
+            redraw(clearAll: true);
         }
 
         private void drawCrossLinesAtMouse(Polyline pLine, Point curPos)
@@ -648,7 +648,7 @@ namespace BranoNia
 
             showXPageXBegin(newOffset);
             xScaleTextBox.Text = (XScale).ToString("F3");
-            dnd();
+            redraw();
         }
 
         private void makeNewRect(MouseEventArgs e)
@@ -678,7 +678,7 @@ namespace BranoNia
             {
                 XMaxPoints = (int)this.mainCanvas.ActualWidth;
                 resetXPageXBeginCircularList();
-                dnd();
+                redraw();
                 return;
             }
 
@@ -698,7 +698,7 @@ namespace BranoNia
 
 
             setXCircularList(xPage * XMaxPoints + xOffset);
-            dnd();
+            redraw();
         }
 
         private void resetXPageXBeginCircularList()
@@ -736,7 +736,7 @@ namespace BranoNia
             {
                 XMaxPoints = (int)this.mainCanvas.ActualWidth;
                 resetXPageXBeginCircularList();
-                dnd();
+                redraw();
                 return;
             }
 
@@ -757,7 +757,7 @@ namespace BranoNia
 
             setXCircularList(xPage * XMaxPoints);
 
-            dnd();
+            redraw();
         }
 
         private void canvas_mouseWheel(object sender, MouseWheelEventArgs e)
@@ -882,7 +882,7 @@ namespace BranoNia
             }
 
             xScaleTextBox.Text = XScale.ToString("F3");
-            dnd();
+            redraw();
             drawXAxis();
         }
 
@@ -990,7 +990,7 @@ namespace BranoNia
                     return;                
                 }
                 clearAllData();
-                dnd(clearAll: true);
+                redraw(clearAll: true);
                 DataWasImported = false;
             }
 
@@ -1092,18 +1092,18 @@ namespace BranoNia
                 }
             }
 
-            dnd(clearAll: true);
+            redraw(clearAll: true);
         }
 
         private void onPolylineWidthChanged(object sender, RoutedEventArgs e)
         {
             polylineWidth = comboBoxPolylineWidth.SelectedIndex + 1;
-            dnd();
+            redraw();
         }
 
         private void resetAllHandleButtons_click(object sender, RoutedEventArgs e)
         {
-            dnd(clearAll: true);
+            redraw(clearAll: true);
         }
 
         private void btnClearAllData_click(object sender, RoutedEventArgs e)
@@ -1113,7 +1113,7 @@ namespace BranoNia
                 return;
             }
             clearAllData();
-            dnd(clearAll: true);
+            redraw(clearAll: true);
         }
 
         public void clearAllData()
@@ -1164,7 +1164,7 @@ namespace BranoNia
                 btnYBaseLineFix0.Content = "Y基线: 0";
             }
 
-            dnd(clearAll: true);
+            redraw(clearAll: true);
             if (iChannelSelected >= 0)
             {
                 selectOneChannel(iChannelSelected);
@@ -1327,7 +1327,7 @@ namespace BranoNia
         /// without it only the x axis and data lines are replaced, keeping dragged button
         /// positions.
         /// </summary>
-        public void dnd(bool clearAll = false)
+        public void redraw(bool clearAll = false)
         {
             if (mainCanvas == null)
             {
@@ -1780,7 +1780,7 @@ namespace BranoNia
                     // Kept sorted so the order of the handle buttons from top to bottom follows
                     // channel ID.
                     ChannelsIdChecked.Sort();
-                    dnd(clearAll: true);
+                    redraw(clearAll: true);
                 }
             }
             else
@@ -1792,7 +1792,7 @@ namespace BranoNia
                     // their new slots.
                     this.handleButtons.Remove(iChan);
                     this.handleButtonOriginTop.Remove(iChan);
-                    dnd(clearAll: true);
+                    redraw(clearAll: true);
                 }
             }
         }
