@@ -324,14 +324,14 @@ namespace BranoNia
         {
             LineGeometry yAxGeometry = new LineGeometry(new Point(0, 0), new Point(0, YMaxPoints));
 
-            var yyy = new System.Windows.Shapes.Path()
+            var yAxisPath = new System.Windows.Shapes.Path()
             {
                 StrokeThickness = 1,
                 Stroke = Brushes.Black,
                 Data = yAxGeometry
             };
-            mainCanvas.Children.Add(yyy);
-            Canvas.SetTop(yyy, mainCanvas.ActualHeight - YMaxPoints);
+            mainCanvas.Children.Add(yAxisPath);
+            Canvas.SetTop(yAxisPath, mainCanvas.ActualHeight - YMaxPoints);
         }
 
         private void cleanYGuideLinesAndYTicks()
@@ -1642,20 +1642,20 @@ namespace BranoNia
             ChannelCfg cfg = ChannelCfgYamlFile.GetChannelCfg();
 
             //刷新. eachChannelHeight 变了
-            int iiii = 0;
+            int iSlot = 0;
             foreach (int iChan in ChannelsIdChecked)
             {
                 if (handleButtons.ContainsKey(iChan))
                 {
-                    iiii++;
+                    iSlot++;
                 }
                 else
                 {
                     // New buttons sit in the middle of their slot in check order; the counter also
                     // advances for buttons that already exist, so those keep their slot.
-                    int yBaseHeight = (int)(eachChannelHeight * (iiii + 0.5) + SystemCfg.topCanvasSpaceForValueLabel);
+                    int yBaseHeight = (int)(eachChannelHeight * (iSlot + 0.5) + SystemCfg.topCanvasSpaceForValueLabel);
                     createHandleButton(iChan, cfg.ChannelList[iChan].Name, cfg.ChannelList[iChan].Color, yBaseHeight);
-                    iiii++;
+                    iSlot++;
                 }
             }
         }
