@@ -124,10 +124,9 @@ namespace BranoNia
             var channelCfg = cfgYamlFile.Load();
 
             //sort channels by ID
-            var nc = channelCfg;
             // Channels are reordered by ID after every load, whatever order the YAML file lists
             // them in.
-            nc.ChannelList = nc.ChannelList.OrderBy(o => o.ID).ToList();
+            channelCfg.ChannelList = channelCfg.ChannelList.OrderBy(o => o.ID).ToList();
 
             return channelCfg;
         }

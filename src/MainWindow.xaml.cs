@@ -208,7 +208,7 @@ namespace BranoNia {
                 // and XScale 2 the width is 2000. With 5000 points, xPage 3 and xOffset 100,
                 // 5000-3000-100 gives 1900 rows. OffsetGet indexes from the window start.
                 double count = Math.Min(dataViewPage.XMaxPoints * dataViewPage.XScale,
-                                        (double)(dataViewPage.spChat.DataSeriesList[0].Count - dataViewPage.xPage * dataViewPage.XMaxPoints - dataViewPage.xOffset));
+                                        dataViewPage.spChat.DataSeriesList[0].Count - dataViewPage.xPage * dataViewPage.XMaxPoints - dataViewPage.xOffset);
                 for (int i = 0; i < count; i++) {
                     List<long> values = new List<long>();
                     values.Add(dataViewPage.spChat.TimeList.OffsetGet(i));

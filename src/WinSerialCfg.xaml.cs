@@ -215,9 +215,9 @@ namespace BranoNia
             // Data bits are compared as text, so "08" against a saved 8 counts as a change.
             if (serialPortName.SelectedValue != null && serialPortName.SelectedValue.ToString() != this.cfg.SerialCfg.PortName
                 || serialBaudRate.SelectedValue != null && Convert.ToInt32(serialBaudRate.SelectedValue) != this.cfg.SerialCfg.BaudRate
-                || Convert.ToInt32(serialParity.SelectedIndex) != this.cfg.SerialCfg.Parity
-                || Convert.ToInt32(serialStopBits.SelectedIndex) != this.cfg.SerialCfg.StopBits
-                || Convert.ToInt32(serialHandshake.SelectedIndex) != this.cfg.SerialCfg.Handshake
+                || serialParity.SelectedIndex != this.cfg.SerialCfg.Parity
+                || serialStopBits.SelectedIndex != this.cfg.SerialCfg.StopBits
+                || serialHandshake.SelectedIndex != this.cfg.SerialCfg.Handshake
                 || serialDataBits.Text != this.cfg.SerialCfg.DataBits.ToString())
             {
                 return true;
@@ -341,9 +341,9 @@ namespace BranoNia
             // With no baud rate selected, Convert.ToInt32(null) gives 0, which later disables the
             // read button.
             cfg.SerialCfg.BaudRate = Convert.ToInt32(serialBaudRate.SelectedValue);
-            cfg.SerialCfg.StopBits = Convert.ToInt32(serialStopBits.SelectedIndex);
-            cfg.SerialCfg.Parity = Convert.ToInt32(serialParity.SelectedIndex);
-            cfg.SerialCfg.Handshake = Convert.ToInt32(serialHandshake.SelectedIndex);
+            cfg.SerialCfg.StopBits = serialStopBits.SelectedIndex;
+            cfg.SerialCfg.Parity = serialParity.SelectedIndex;
+            cfg.SerialCfg.Handshake = serialHandshake.SelectedIndex;
             if (!int.TryParse(serialDataBits.Text, out int dataBits))
             {
                 MessageBox.Show(String.Format("数据位: {0}, 不是整数. 请返回重试。", serialDataBits.Text));

@@ -242,7 +242,7 @@ namespace BranoNia
             long deltaTime = 0;
             if (count > 0)
             {
-                deltaTime = (lstX.OffsetGet(count - 1) - lstX.OffsetGet(0)) + +1;
+                deltaTime = (lstX.OffsetGet(count - 1) - lstX.OffsetGet(0)) + 1;
             }
             double tickStep = XMaxPoints / 10.0;
             if (XMaxPoints * XScale < 20 && !xTickShowTime)
@@ -1378,7 +1378,7 @@ namespace BranoNia
             }
 
             ChannelCfg cfg = ChannelCfgYamlFile.GetChannelCfg();            
-            yBaseLineColorPicker.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(cfg.YBaseLineColor)); ;
+            yBaseLineColorPicker.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(cfg.YBaseLineColor));
 
             updateWrongFrameHeadCount();
         }
@@ -1473,7 +1473,7 @@ namespace BranoNia
             long deltaTime = 0;
             if (count > 0)
             {
-                deltaTime = (lstX.OffsetGet(count - 1) - lstX.OffsetGet(0)) + +1;
+                deltaTime = (lstX.OffsetGet(count - 1) - lstX.OffsetGet(0)) + 1;
             }
             if (XScale <= 1)
             {
