@@ -2129,7 +2129,7 @@ namespace BranoNia
             }
             // Dots and labels are drawn for every point only when there are at most 20 points or
             // no more than the configured maximum.
-            if (points.Count > 20 && points.Count > cfg.MaxPointsWithValueLabel)
+            if (points.Count > SystemCfg.maxPointsWithValueLabel && points.Count > cfg.MaxPointsWithValueLabel)
             {
                 return;
             }
