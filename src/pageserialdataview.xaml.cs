@@ -336,9 +336,9 @@ namespace BranoNia
 
         private void cleanYGuideLinesAndYTicks()
         {
-            foreach (var vLine in hDashedLines)
+            foreach (var hLine in hDashedLines)
             {
-                mainCanvas.Children.Remove(vLine);
+                mainCanvas.Children.Remove(hLine);
             }
             foreach (var label in yTickLabels)
             {
@@ -490,7 +490,7 @@ namespace BranoNia
                 return;
             }
 
-            Control name = sender as Control;
+            Control control = sender as Control;
 
             Point currentPos = e.GetPosition(mainCanvas);
 
@@ -501,9 +501,9 @@ namespace BranoNia
             }
 
             //shortcut for the next drag
-            if (name != null)
+            if (control != null)
             {
-                e.MouseDevice.Capture(name);
+                e.MouseDevice.Capture(control);
             }
 
             if (!mouseDraggingOnCanvas)
@@ -1183,12 +1183,12 @@ namespace BranoNia
         private void OnHandleButtonClicked(object sender, RoutedEventArgs e)
         {
             e.Handled = true;
-            Control name = sender as Control;
+            Control control = sender as Control;
 
             int iChan = -1;
             foreach (KeyValuePair<int, String> kv in this.handleButtonNames)
             {
-                if (name.Name == kv.Value)
+                if (control.Name == kv.Value)
                 {
                     iChan = kv.Key;
                 }
@@ -1196,7 +1196,7 @@ namespace BranoNia
 
             if (iChan == -1)
             {
-                log.Error("Unable to find button name: " + name.Name);
+                log.Error("Unable to find button name: " + control.Name);
 
                 return;
             }
@@ -1234,12 +1234,12 @@ namespace BranoNia
 
             ChannelCfg cfg = ChannelCfgYamlFile.GetChannelCfg();
 
-            Control name = sender as Control;
+            Control control = sender as Control;
 
             int iChan = -1;
             foreach (KeyValuePair<int, String> kv in this.handleButtonNames)
             {
-                if (name.Name == kv.Value)
+                if (control.Name == kv.Value)
                 {
                     iChan = kv.Key;
                 }
@@ -1247,7 +1247,7 @@ namespace BranoNia
 
             if (iChan == -1)
             {
-                log.Error("Unable to find button name: " + name.Name);
+                log.Error("Unable to find button name: " + control.Name);
                 return;
             }
 
@@ -1261,7 +1261,7 @@ namespace BranoNia
                     mouseTop = currentPos.Y;
                     // On release, fresh anchors are stored, and the channel that was dragged
                     // becomes the selected one.
-                    btnTop = getButtonTop(name);
+                    btnTop = getButtonTop(control);
                     lineTop = Canvas.GetTop(polylines[iChan]);
 
                     iChannelSelected = iChan;
@@ -1286,7 +1286,7 @@ namespace BranoNia
 
             // Capturing the mouse keeps drag events coming to the button even when the pointer
             // moves off it.
-            e.MouseDevice.Capture(name);
+            e.MouseDevice.Capture(control);
 
             // The first move with the button held only stores the anchors; later moves shift the
             // button and polyline by the same deltaY, keeping them aligned.
@@ -1294,7 +1294,7 @@ namespace BranoNia
             {
                 Point currentPos = e.GetPosition(mainCanvas);
                 mouseTop = currentPos.Y;
-                btnTop = getButtonTop(name);
+                btnTop = getButtonTop(control);
                 lineTop = Canvas.GetTop(polylines[iChan]);
 
                 moving = true;
@@ -1312,11 +1312,11 @@ namespace BranoNia
             double originTop = handleButtonOriginTop[iChan];
             double newTop = btnTop + deltaY;
             double newLineTop = lineTop + deltaY;
-            Canvas.SetTop(name, newTop);
+            Canvas.SetTop(control, newTop);
             Canvas.SetTop(polylines[iChan], newLineTop);
 
             clearAllChannelEllipsesFromCanvas();
-            this.drawHLineAndYTicks((Button)name, iChan);
+            this.drawHLineAndYTicks((Button)control, iChan);
             this.drawEllipses(iChan, polylines[iChan].Stroke.ToString(), polylines[iChan].Points, (int)newTop);
             drawAllChannelRedCross();
         }
